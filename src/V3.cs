@@ -10,7 +10,7 @@ namespace AuroraSaver
         public V3(float x, float y, float z) { X = x; Y = y; Z = z; }
 
         public float Len { get { return (float)Math.Sqrt(X * X + Y * Y + Z * Z); } }
-        public V3 Norm { get { float l = Len; return l > 0 ? this * (1f / l) : this; } }
+        public V3 Norm { get { return this * (1f / Len); } }
 
         public static V3 operator +(V3 a, V3 b) { return new V3(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
         public static V3 operator -(V3 a, V3 b) { return new V3(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
