@@ -44,7 +44,7 @@ namespace AuroraSaver
         }
         public static float Beat(float t)
         {
-            float u = Mod(t, 3.2f);
+            float u = Mod(t, BAR);
             // Two pulses per 3.2 s bar: a strong one at 0 and a weaker one 1.3 s later.
             return 0.85f * Env(u) + 0.4f * Env(u - 1.3f);
         }
