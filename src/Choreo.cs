@@ -172,7 +172,7 @@ namespace AuroraSaver
                     Q R;
                     if (Facing(kind))
                     {
-                        Q flip = dir < 0 ? Q.Axis(new V3(0, 1, 0), 3.1415927f) : Q.Id;
+                        Q flip = dir < 0 ? Q.Axis(new V3(0, 1, 0), MathF.PI) : Q.Id;
                         float wiggle = 0.25f * Sin(t * 0.21 + i);
                         float arch = kind == 5 ? 0.25f * Sin(wave) * dir :
                                      0.03f * Sin(GAIT * t + Hue(i) * 40f);
@@ -242,7 +242,7 @@ namespace AuroraSaver
                     int kind = Kind[slot];
                     // Rings alternate direction; inner rings turn faster, and each ring gets a
                     // hashed phase offset.
-                    float ang = k / (float)cnt * 6.2831855f + rate * t + Hash(r, 7) * 6.28f;
+                    float ang = k / (float)cnt * MathF.Tau + rate * t + Hash(r, 7) * 6.28f;
                     float rr = radius * (1 + 0.015f * rb) + 0.03f * Sin(t * 0.5 + k);
                     V3 rel = new V3(rr * Cos(ang), rr * Sin(ang) * 0.92f,
                                     0.10f * Sin(ang * 2 + r) - 0.05f * r / rings);
@@ -255,7 +255,7 @@ namespace AuroraSaver
                         // flip 180° when moving left.
                         float pitch = Math.Max(-.55f, Math.Min(.55f, (float)Math.Atan2(tangent.Y, Math.Abs(tangent.X))));
                         arr[slot].R = Q.Axis(new V3(0, 0, 1), tangent.X < 0 ? -pitch : pitch)
-                            * Q.Axis(new V3(0, 1, 0), tangent.X < 0 ? 3.1415927f : 0)
+                            * Q.Axis(new V3(0, 1, 0), tangent.X < 0 ? MathF.PI : 0)
                             * Q.Axis(new V3(0, 1, 0), 0.2f * Sin(t * 0.25 + slot) * (tangent.X < 0 ? -1 : 1));
                     }
                     else
@@ -289,7 +289,7 @@ namespace AuroraSaver
             float c = Sin(th), c2 = Cos(th);
             V3 fig8 = new V3(1.55f * c2, 0.62f * c * (1 + 0.2f * Sin(2 * th + t * 0.6)) + 0.1f * Sin(3 * th - t * 0.8),
                              0.42f * Sin(2 * th) + 0.15f * Cos(3 * th + t * 0.5));
-            V3 shp = wolfShape.At(th / 6.2831855f);
+            V3 shp = wolfShape.At(th / MathF.Tau);
             V3 wolf = new V3(shp.X, shp.Y, 0.12f * Sin(3 * th));
             V3 P = V3.Lerp(fig8, wolf, morph);
             return Rot(Q.Axis(new V3(0.3f, 1, 0.1f), 0.3f * Sin(t * 0.17) * (1 - 0.7f * morph))
@@ -318,7 +318,7 @@ namespace AuroraSaver
             float b = g.Len - 0.26f;
             for (int j = 0; j < 6; j++)
             {
-                float th = j * 6.2831855f / 6f;
+                float th = j * MathF.Tau / 6f;
                 float t, pd = Seg(g.X, g.Y, 0, 0, 1.05f * Cos(th), 0.97f * Sin(th), out t);
                 b = Math.Min(b, pd - (0.15f - 0.04f * t));
             }
@@ -402,7 +402,7 @@ namespace AuroraSaver
                 {
                     float tilt = Math.Max(-0.6f, Math.Min(0.6f, (float)Math.Atan2(tan.Y, Math.Abs(tan.X))));
                     ribbon.R = Q.Axis(new V3(0, 0, 1), tan.X < 0 ? -tilt : tilt)
-                        * Q.Axis(new V3(0, 1, 0), tan.X < 0 ? 3.1415927f : 0f)
+                        * Q.Axis(new V3(0, 1, 0), tan.X < 0 ? MathF.PI : 0f)
                         * Q.Axis(new V3(1, 0, 0), 0.25f * Sin(th * 2f + t * 0.4));
                 }
                 else
@@ -528,7 +528,7 @@ namespace AuroraSaver
             if (Hash(seed, 29) < 0.3f && f < len)
             {
                 float e = 0.5f - 0.5f * Cos(Math.PI * f / len);
-                q *= Q.Axis(new V3(0, 1, 0), e * 6.2831855f * (Hash(seed, 34) < 0.5f ? -1 : 1));
+                q *= Q.Axis(new V3(0, 1, 0), e * MathF.Tau * (Hash(seed, 34) < 0.5f ? -1 : 1));
             }
             return q;
         }
