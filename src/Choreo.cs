@@ -101,15 +101,15 @@ namespace AuroraSaver
 
         public float[] Palette(double t)
         {
-            int s; float l, b;
-            Timeline(t, out s, out l, out b);
+            int s; float l, blend;
+            Timeline(t, out s, out l, out blend);
             float[][] cols = {
                 new[]{0.10f, 1.00f, 0.45f, 0.60f, 0.20f, 1.00f, 0.004f, 0.012f, 0.035f},
                 new[]{0.05f, 0.85f, 1.00f, 1.00f, 0.20f, 0.65f, 0.006f, 0.010f, 0.040f},
                 new[]{0.30f, 1.00f, 0.70f, 1.00f, 0.45f, 0.55f, 0.004f, 0.018f, 0.030f},
             };
             float[] cur = cols[s], nxt = cols[(s + 1) % 3], o = new float[9];
-            for (int i = 0; i < 9; i++) o[i] = cur[i] + (nxt[i] - cur[i]) * b;
+            for (int i = 0; i < 9; i++) o[i] = cur[i] + (nxt[i] - cur[i]) * blend;
             return o;
         }
 
@@ -286,8 +286,8 @@ namespace AuroraSaver
 
         static V3 Loop(float th, float morph, float t)
         {
-            float c = Sin(th), c2 = Cos(th);
-            V3 fig8 = new V3(1.55f * c2, 0.62f * c * (1 + 0.2f * Sin(2 * th + t * 0.6)) + 0.1f * Sin(3 * th - t * 0.8),
+            float s = Sin(th), c = Cos(th);
+            V3 fig8 = new V3(1.55f * c, 0.62f * s * (1 + 0.2f * Sin(2 * th + t * 0.6)) + 0.1f * Sin(3 * th - t * 0.8),
                              0.42f * Sin(2 * th) + 0.15f * Cos(3 * th + t * 0.5));
             V3 shp = wolfShape.At(th / MathF.Tau);
             V3 wolf = new V3(shp.X, shp.Y, 0.12f * Sin(3 * th));
